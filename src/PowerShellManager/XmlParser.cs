@@ -1256,10 +1256,10 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         /// Retrieves list of file type associations which are "available".
         /// </summary>
         /// <returns>Dictionary: AppID \ File type associations</returns>
-        public Dictionary<string, List<FileTypeAssociation>> GetFileTypeAssociation()
+        public Dictionary<string, List<AppFta>> GetFileTypeAssociation()
         {
             Logger.LogEntry();
-            var filetypeAssocs = new Dictionary<string, List<FileTypeAssociation>>();
+            var filetypeAssocs = new Dictionary<string, List<AppFta>>();
             try
             {
                 if (m_xmlType == AppVXmlType.AppVManifest)
@@ -1292,11 +1292,11 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                 //The num of exts and ftanames should be same
                                 string[] ftaNames = progIdName.Value.Split(';');
 
-                                var afta = new List<FileTypeAssociation>();
+                                var afta = new List<AppFta>();
 
                                 for (int i = 0; i < extensions.Length; i++)
                                 {
-                                    var fta = new FileTypeAssociation()
+                                    var fta = new AppFta()
                                     {
                                         Extension = extensions.ElementAt(i),
                                         MimeType = fileExtensionContentType != null ? fileExtensionContentType.Value : string.Empty,
@@ -1323,7 +1323,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
                                 foreach (string appId in distinctIds)
                                 {
-                                    List<FileTypeAssociation> addFta;
+                                    List<AppFta> addFta;
                                     if (filetypeAssocs.TryGetValue(appId, out addFta))
                                     {
                                         addFta.AddRange(afta);

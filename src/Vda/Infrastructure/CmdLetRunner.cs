@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
 using System.Management.Automation;
 
 /// <summary>
@@ -5,6 +7,11 @@ using System.Management.Automation;
 /// </summary>
 namespace Obrotro.VirtApp.Vda.Common
 {
+    /// <summary>
+    /// Runs a PowerShell script and gives back its objects and the errors of its pipeline.
+    /// </summary>
+    public delegate Collection<PSObject> RunScript(string script, out List<string> errors);
+
     public class PowerShellRunner
     {
         protected RunScript RunScript { get; set; }

@@ -34,6 +34,24 @@ namespace Obrotro.VirtApp.Vda.Common
             this.StartDetailsPolicy = string.Join(";", applicationStartDetailsPolicyElements);
         }
 
+        /// <summary>
+        /// Constructor for an AppV package found on the machine by its package and version guids.
+        /// </summary>
+        public AppVApplication(string packageGuid, string versionGuid)
+        {
+            Guid guidResult;
+            if (!Guid.TryParse(packageGuid, out guidResult))
+                throw new ArgumentException(@"The value must be a valid guid", "packageGuid");
+
+            if (!Guid.TryParse(versionGuid, out guidResult))
+                throw new ArgumentException(@"The value must be a valid guid", "versionGuid");
+
+            this.PackageGuid = packageGuid;
+            this.VersionGuid = versionGuid;
+            this.ApplicationIdentifier = string.Format(CultureInfo.CurrentCulture, "{0}_{1}", packageGuid, versionGuid);
+            this.OptionalMetadata = new List<KeyValuePair<string, string>>();
+        }
+
         public AppVApplication(string packageGuid, string versionGuid, string applicationIdentifier, string sourcePath)
         {
             Guid guidResult;

@@ -20,7 +20,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         internal static void LogEntry([CallerMemberName]string method = "")
         {
             string message = string.Format(CultureInfo.InvariantCulture, "FUNCTION: {0} >> Entered method", method);
-            AppVCommonLogSource.Logger.TraceMsg(message);
+            AppVCommonLog.Logger.TraceMsg(message);
             FileLogger.TraceMessage(message,Globals.ModuleName);
         }
 
@@ -31,7 +31,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         internal static void LogExit([CallerMemberName]string method = "")
         {
             string message = string.Format(CultureInfo.InvariantCulture, "FUNCTION: {0} << Exit method", method);
-            AppVCommonLogSource.Logger.TraceMsg(message);
+            AppVCommonLog.Logger.TraceMsg(message);
             FileLogger.TraceMessage(message, Globals.ModuleName);        
         }
 
@@ -52,18 +52,18 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             {
                 if (dictionary != null)
                 {
-                    AppVCommonLogSource.Logger.ToSplunk().WithProperties(dictionary).TraceMsg(message);
+                    AppVCommonLog.Logger.ToSplunk().WithProperties(dictionary).TraceMsg(message);
                 }
 
                 else
                 {
-                    AppVCommonLogSource.Logger.ToSplunk().TraceMsg(message);
+                    AppVCommonLog.Logger.ToSplunk().TraceMsg(message);
                 }
             }
 
             else
             {
-                AppVCommonLogSource.Logger.TraceMsg(message);
+                AppVCommonLog.Logger.TraceMsg(message);
             }
 
         FileLogger.TraceMessage(message, Globals.ModuleName);
@@ -110,12 +110,12 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
             if (dictionary != null)
             {
-                AppVCommonLogSource.Logger.ToSplunk().WithProperties(dictionary).TraceErr(message);
+                AppVCommonLog.Logger.ToSplunk().WithProperties(dictionary).TraceErr(message);
             }
 
             else
             {
-                AppVCommonLogSource.Logger.ToSplunk().TraceErr(message);
+                AppVCommonLog.Logger.ToSplunk().TraceErr(message);
             }
 
             FileLogger.TraceMessage(message, Globals.ModuleName);  
