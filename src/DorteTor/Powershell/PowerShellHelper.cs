@@ -327,7 +327,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 bool result;
                 if (diskImage != null)
                 {
-                    result = (bool)diskImage.Properties.Single(p => p.Name == "IsAttached").Value;
+                    result = (bool)diskImage.Properties.Single(p => p.Name == "Attached").Value;
                 }
                 else
                 {

@@ -108,7 +108,7 @@ function Get-AppvClientConnectionGroup {
 function Add-AppvClientConnectionGroup {
     param([string] $Path)
 
-    $definition = ([xml](Get-Content -Raw -LiteralPath (ConvertTo-StubPath $Path))).AppConnectionGroup
+    $definition = ([xml](Get-Content -Raw -LiteralPath (ConvertTo-StubPath $Path) -ErrorAction Stop)).AppConnectionGroup
     $state = Read-StubState $StateFile $Lists
     $members = foreach ($member in $definition.Packages.Package) {
         if (-not ($state.Packages | Where-Object { [guid]$_.PackageId -eq [guid]$member.PackageId -and [guid]$_.VersionId -eq [guid]$member.VersionId })) {

@@ -20,16 +20,16 @@ function Write-StubState {
     $State | ConvertTo-Json -Depth 10 | Set-Content -LiteralPath (Join-Path $env:STUBS_STATE $Name)
 }
 
-# \\server\share\a\b -> $env:STUBS_STATE/shares/server/share/a/b, C:\a\b -> $env:STUBS_STATE/drives/C/a/b;
-# any other path is left as it is.
+# \\server\share\a\b -> $env:STUBS_STATE/shares/server/share/a/b, C:\a\b -> $env:STUBS_STATE/drives/C/a/b
+# ('/' separates too, as Path.Combine joins on Linux); any other path is left as it is.
 function ConvertTo-StubPath {
     param([string] $Path)
 
     if ($Path -match '^\\\\([^\\]+)\\(.*)$') {
-        return Join-Path $env:STUBS_STATE (@('shares', $Matches[1]) + ($Matches[2] -split '\\' | Where-Object { $_ }) -join '/')
+        return Join-Path $env:STUBS_STATE (@('shares', $Matches[1]) + ($Matches[2] -split '[\\/]' | Where-Object { $_ }) -join '/')
     }
     if ($Path -match '^([A-Za-z]):\\?(.*)$') {
-        return Join-Path $env:STUBS_STATE (@('drives', $Matches[1].ToUpperInvariant()) + ($Matches[2] -split '\\' | Where-Object { $_ }) -join '/')
+        return Join-Path $env:STUBS_STATE (@('drives', $Matches[1].ToUpperInvariant()) + ($Matches[2] -split '[\\/]' | Where-Object { $_ }) -join '/')
     }
     $Path
 }
