@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.IO;
 using System.Text;
 using Obrotro.VirtApp.Vda.Common;
 using Xunit;
@@ -17,12 +15,10 @@ namespace Obrotro.VirtApp.Tests
         public void Requests_ReachTheServiceOnTheirPipes()
         {
             using (var machine = new StubMachine())
-            using (var service = Process.Start(new ProcessStartInfo("dotnet", Path.Combine(AppContext.BaseDirectory, "AppVService.dll")) { RedirectStandardOutput = true }))
+            using (var service = StubMachine.StartStandIn("AppVService"))
             {
                 try
                 {
-                    Assert.StartsWith("Serving", service.StandardOutput.ReadLine());
-
                     Assert.Equal(BrokerAgentPipe + " UpdateIsolationGroups: ", AppVService.UpdateIsolationGroupsFromBrokerAgent().MessageBody);
                     Assert.Equal(BrokerAgentPipe + " CleanupCache: ", AppVService.CleanUpAppVCache().MessageBody);
                     Assert.Equal(UserPipe + " AddAppVPackage: " + PackagedApplicationTests.AppVStartDetails, AppVService.AddAppVPackageFromUser(PackagedApplicationTests.AppVStartDetails).MessageBody);

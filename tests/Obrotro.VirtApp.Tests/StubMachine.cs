@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
 using System.Management.Automation.Runspaces;
 using System.Text.Json;
 using Obrotro.VirtApp.Studio.PowerShellManager;
@@ -48,6 +50,19 @@ namespace Obrotro.VirtApp.Tests
 
                 return (string script, out List<string> errors) => CommonFunctions.RunScript(ref _runspace, script, out errors);
             }
+        }
+
+        /// <summary>
+        /// Starts a stand-in program built beside the tests and waits until it says it is serving.
+        /// </summary>
+        public static Process StartStandIn(string name, params string[] arguments)
+        {
+            var start = new ProcessStartInfo("dotnet") { RedirectStandardOutput = true };
+            start.ArgumentList.Add(Path.Combine(AppContext.BaseDirectory, name + ".dll"));
+            arguments.ToList().ForEach(start.ArgumentList.Add);
+            var process = Process.Start(start);
+            Assert.StartsWith("Serving", process.StandardOutput.ReadLine());
+            return process;
         }
 
         public static string DataFile(string name)
