@@ -35,7 +35,7 @@ namespace Obrotro.VirtApp.Tests
         {
             var runspace = RunspaceFactory.CreateRunspace();
             runspace.Open();
-            using (runspace)
+            try
             {
                 List<string> errors;
                 var results = CommonFunctions.RunScript(ref runspace, "1; Write-Error 'it broke'; 2", out errors);
@@ -44,6 +44,10 @@ namespace Obrotro.VirtApp.Tests
 
                 CommonFunctions.RunScript(ref runspace, "throw 'stopped'", out errors);
                 Assert.Equal(new[] { "stopped" }, errors);
+            }
+            finally
+            {
+                runspace.Dispose();
             }
         }
 
