@@ -11,11 +11,13 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
     {
         private const string ManifestFileName = "AppxManifest.xml";
         private readonly string m_packageRoot;
+        private readonly bool m_isFolder;
         private readonly XmlParser m_xmlParser;
 
         private AppVPackageManifest(string packageRoot)
         {
             m_packageRoot = packageRoot;
+            m_isFolder = File.GetAttributes(packageRoot).HasFlag(FileAttributes.Directory);
             using (var xmlFileStream = OpenPackageFile(ManifestFileName))
             {
                 m_xmlParser = new XmlParser(xmlFileStream, AppVXmlType.AppVManifest);
@@ -62,8 +64,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 }
 
                 var iconEntry = XmlParser.GetEncodedPath(XmlParser.ConvertToWindowsPath(iconLocation, true));
-                var isFolder = File.GetAttributes(m_packageRoot).HasFlag(FileAttributes.Directory);
-                if (isFolder ? !File.Exists(Path.Combine(m_packageRoot, iconEntry)) : !ZipExtractor.FileExists(m_packageRoot, iconEntry))
+                if (m_isFolder ? !File.Exists(Path.Combine(m_packageRoot, iconEntry)) : !ZipExtractor.FileExists(m_packageRoot, iconEntry))
                 {
                     Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "The icon '{0}' is not in the package", iconEntry));
                     return null;
@@ -112,7 +113,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
         private Stream OpenPackageFile(string fileName)
         {
-            return File.GetAttributes(m_packageRoot).HasFlag(FileAttributes.Directory)
+            return m_isFolder
                 ? File.OpenRead(Path.Combine(m_packageRoot, fileName))
                 : ZipExtractor.Extract(m_packageRoot, fileName);
         }
