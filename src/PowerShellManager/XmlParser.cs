@@ -1330,7 +1330,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                     }
                                     else
                                     {
-                                        filetypeAssocs.Add(appId, afta);
+                                        filetypeAssocs.Add(appId, new List<AppFta>(afta));
                                     }
                                 }
                             }

@@ -32,8 +32,9 @@ namespace Obrotro.VirtApp.Tests
                 Assert.Equal(new Shortcut(@"[{Common Desktop}]\Reader.lnk", ReaderId, ReaderId + ".0.ico", "/n", @"[{ProgramFilesX86}]\Reader", "1", ReaderId), shortcut);
 
                 var ftas = parser.GetFileTypeAssociation()[ReaderId];
-                Assert.Equal(new[] { ".pdf:Reader.Pdf", ".xpdf:Reader.XPdf" }, ftas.Select(fta => fta.Extension + ":" + fta.Name));
-                Assert.All(ftas, fta => Assert.Equal(("application/pdf", "PDF Document"), (fta.MimeType, fta.Description)));
+                Assert.Equal(new[] { ".pdf:Reader.Pdf", ".xpdf:Reader.XPdf", ".txt:Reader.Txt" }, ftas.Select(fta => fta.Extension + ":" + fta.Name));
+                Assert.Equal(new[] { ".pdf", ".xpdf" }, parser.GetFileTypeAssociation()[ViewerId].Select(fta => fta.Extension));
+                Assert.All(ftas.Take(2), fta => Assert.Equal(("application/pdf", "PDF Document"), (fta.MimeType, fta.Description)));
             }
         }
 
