@@ -113,6 +113,13 @@ namespace Obrotro.VirtApp.Tests
                 single.AddPackage(new AppVApplication(ThirdStartDetails));
                 helper.SyncIsolationGroup(single);
                 Assert.Equal(4, GroupsInState(machine).Count());
+
+                var missing = new IsolationGroup("0a1b2c3d-4e5f-4a6b-8c7d-8e9f0a1b2c3d;XD-Missing;Missing app");
+                missing.AddPackage(new AppVApplication(ThirdStartDetails));
+                missing.AddPackage(new AppVApplication(@"AppV;\\server\share\Gone.appv;1b2c3d4e-5f6a-4b7c-8d9e-0f1a2b3c4d5e;2c3d4e5f-6a7b-4c8d-9e0f-1a2b3c4d5e6f;Gone"));
+                var before = GroupsInState(machine).ToArray();
+                helper.SyncIsolationGroup(missing);
+                Assert.Equal(before, GroupsInState(machine));
             }
         }
 

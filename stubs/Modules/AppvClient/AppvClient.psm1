@@ -110,12 +110,13 @@ function Add-AppvClientConnectionGroup {
 
     $definition = ([xml](Get-Content -Raw -LiteralPath (ConvertTo-StubPath $Path) -ErrorAction Stop)).AppConnectionGroup
     $state = Read-StubState $StateFile $Lists
-    $members = foreach ($member in $definition.Packages.Package) {
+    $members = @()
+    foreach ($member in $definition.Packages.Package) {
         if (-not ($state.Packages | Where-Object { [guid]$_.PackageId -eq [guid]$member.PackageId -and [guid]$_.VersionId -eq [guid]$member.VersionId })) {
             Write-Error "The connection group's package $($member.PackageId) $($member.VersionId) has not been added to the machine."
             return
         }
-        [pscustomobject]@{ PackageId = $member.PackageId; VersionId = $member.VersionId }
+        $members += [pscustomobject]@{ PackageId = $member.PackageId; VersionId = $member.VersionId }
     }
     if (Find-ConnectionGroup $state $definition.AppConnectionGroupId $definition.VersionId) {
         Write-Error "The connection group $($definition.AppConnectionGroupId) $($definition.VersionId) has already been added."
