@@ -31,9 +31,10 @@ namespace Obrotro.VirtApp.Tests
                 var shortcut = Assert.Single(parser.GetShortcuts());
                 Assert.Equal(new Shortcut(@"[{Common Desktop}]\Reader.lnk", ReaderId, ReaderId + ".0.ico", "/n", @"[{ProgramFilesX86}]\Reader", "1", ReaderId), shortcut);
 
-                var ftas = parser.GetFileTypeAssociation()[ReaderId];
+                var ftasByApp = parser.GetFileTypeAssociation();
+                var ftas = ftasByApp[ReaderId];
                 Assert.Equal(new[] { ".pdf:Reader.Pdf", ".xpdf:Reader.XPdf", ".txt:Reader.Txt" }, ftas.Select(fta => fta.Extension + ":" + fta.Name));
-                Assert.Equal(new[] { ".pdf", ".xpdf" }, parser.GetFileTypeAssociation()[ViewerId].Select(fta => fta.Extension));
+                Assert.Equal(new[] { ".pdf", ".xpdf" }, ftasByApp[ViewerId].Select(fta => fta.Extension));
                 Assert.All(ftas.Take(2), fta => Assert.Equal(("application/pdf", "PDF Document"), (fta.MimeType, fta.Description)));
             }
         }
