@@ -274,7 +274,7 @@ namespace Obrotro.VirtApp.Vda.Common
             }
             finally
             {
-                if (mappingFile != null && mappingFile.Directory.FullName.Equals(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))
+                if (mappingFile != null && mappingFile.Directory.FullName.Equals(Path.TrimEndingDirectorySeparator(Path.GetTempPath()), StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
@@ -320,7 +320,7 @@ namespace Obrotro.VirtApp.Vda.Common
             }
             finally
             {
-                if(mappingFile != null && mappingFile.Directory.FullName.Equals(Path.GetTempPath(), StringComparison.OrdinalIgnoreCase))
+                if(mappingFile != null && mappingFile.Directory.FullName.Equals(Path.TrimEndingDirectorySeparator(Path.GetTempPath()), StringComparison.OrdinalIgnoreCase))
                 {
                     try
                     {
@@ -426,7 +426,7 @@ namespace Obrotro.VirtApp.Vda.Common
                   1) Pkg:path
                   2) Pkg_Name pair:path
                   3) Pkg_Sid pair:path*/
-                var regex = new Regex(@"(?<PackageGuid>[0-9A-Fa-f]{8}[-]?(?:[0-9A-Fa-f]{4}[-]?){3}[0-9A-Fa-f]{12})_?(?<Name>\w*[\s]\w*)?(?<Sid>|S-\d-\d+-(\d+-){1,14}\d+)?\s*:\s*(?<Path>.*)");
+                var regex = new Regex(@"(?<PackageGuid>[0-9A-Fa-f]{8}[-]?(?:[0-9A-Fa-f]{4}[-]?){3}[0-9A-Fa-f]{12})_?(?<Name>\w*[\s]?\w*)?(?<Sid>|S-\d-\d+-(\d+-){1,14}\d+)?\s*:\s*(?<Path>.*)");
                 entryPairs = regex.Matches(text);
 
                 Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Entries found in mapping file: {0}", entryPairs.Count), nameof(ReadDynamicConfigMappingFileEntries));
@@ -532,8 +532,10 @@ namespace Obrotro.VirtApp.Vda.Common
                             return false;
                         }
                     }
-
-                    candidate = new FileInfo(candidateFilePath);
+                    else
+                    {
+                        candidate = new FileInfo(candidateFilePath);
+                    }
                 }
 
                 return ConfigNeedsUpdating(existing, candidate);
@@ -630,7 +632,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 data = webClient.DownloadData(webDir);
             }
 
-            var htmlString =  System.Text.Encoding.ASCII.GetString(data);
+            var htmlString =  System.Text.Encoding.UTF8.GetString(data);
             HtmlDocument webDirHtml = new HtmlDocument();
             webDirHtml.LoadHtml(htmlString);
             return webDirHtml;

@@ -1,3 +1,5 @@
+using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using Obrotro.VirtApp.Vda.Common;
@@ -13,9 +15,9 @@ namespace Obrotro.VirtApp.Tests
         /// <summary>
         /// An App-V client package as the stand-in keeps it.
         /// </summary>
-        internal static object Package(string packageId, string versionId, string name, bool published)
+        internal static object Package(string packageId, string versionId, string name, bool published, string version = "1.0")
         {
-            return new { PackageId = packageId, VersionId = versionId, Name = name, Path = @"\\server\share\" + name + ".appv", Version = "1.0", IsPublishedToUser = published, UserPending = false, InUse = false, InUseByCurrentUser = false };
+            return new { PackageId = packageId, VersionId = versionId, Name = name, Path = @"\\server\share\" + name + ".appv", Version = version, IsPublishedToUser = published, UserPending = false, InUse = false, InUseByCurrentUser = false };
         }
 
         private static StubMachine MachineWithPackages()
@@ -59,6 +61,9 @@ namespace Obrotro.VirtApp.Tests
                 Assert.False(machine.Read("appv-client.json").GetProperty("Packages")[0].GetProperty("IsPublishedToUser").GetBoolean());
                 Assert.True(helper.TryUnpublishPackageForUser(OtherPackageGuid, OtherVersionGuid));
                 Assert.False(helper.TryUnpublishPackageForUser(OtherPackageGuid, PackagedApplicationTests.VersionGuid));
+
+                RunScript failing = (string script, out List<string> errors) => throw new InvalidOperationException("Package {" + OtherPackageGuid + "} is in use.");
+                Assert.False(new PowerShellHelper(failing).TryUnpublishPackageForUser(OtherPackageGuid, OtherVersionGuid));
             }
         }
 

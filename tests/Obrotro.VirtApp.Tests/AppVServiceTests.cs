@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Text;
+using System.Threading.Tasks;
 using Obrotro.VirtApp.Vda.Common;
 using Xunit;
 
@@ -40,7 +41,13 @@ namespace Obrotro.VirtApp.Tests
                 finally
                 {
                     service.Kill();
+                    service.WaitForExit();
                 }
+
+                // With the service gone, a request gives up instead of holding the pipe's lock for good.
+                var request = Task.Run(AppVService.CleanUpAppVCache);
+                Assert.Equal(0, Task.WaitAny(new Task[] { request }, TimeSpan.FromMinutes(1)));
+                Assert.IsType<TimeoutException>(request.Exception.InnerException);
             }
         }
     }

@@ -16,6 +16,8 @@ namespace Obrotro.VirtApp.Tests
     public sealed class DynamicConfigurationTests : IDisposable
     {
         private readonly StubMachine _machine = new StubMachine();
+        private readonly string _previousTemp = Environment.GetEnvironmentVariable("TMPDIR");
+        private readonly string _temp;
         private readonly string _web;
         private readonly string _url;
         private readonly Process _webShare;
@@ -30,10 +32,12 @@ namespace Obrotro.VirtApp.Tests
             listener.Stop();
             _url = "http://127.0.0.1:" + port;
             _webShare = StubMachine.StartStandIn("WebShare", _web, port);
+            _temp = Directory.CreateDirectory(Path.Combine(_machine.State, "temp")).FullName;
+            Environment.SetEnvironmentVariable("TMPDIR", _temp);
 
             File.WriteAllText(Path.Combine(_web, "pkgs", "ctxAppVDynamicConfigurations.cfg"),
                 AppVClientTests.OtherPackageGuid + " : " + _url + "/configs/Other_DeploymentConfig.xml\n" +
-                AppVClientTests.OtherPackageGuid + "_" + Environment.UserName + " : " + _url + "/configs/Other_UserConfig.xml\n");
+                AppVClientTests.OtherPackageGuid + "_" + Environment.UserName + ":" + _url + "/configs/Other_UserConfig.xml\n");
             SetFeatures("True");
         }
 
@@ -67,6 +71,7 @@ namespace Obrotro.VirtApp.Tests
 
             Assert.Equal(besideReader, DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(Reader, DynamicConfigurationFileType.DeploymentConfiguration));
             Assert.Equal(_url + "/configs/Other_DeploymentConfig.xml", DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(Other, DynamicConfigurationFileType.DeploymentConfiguration));
+            Assert.Empty(Directory.EnumerateFiles(_temp));
 
             SetFeatures("False");
             Assert.Null(DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(Reader, DynamicConfigurationFileType.DeploymentConfiguration));
@@ -87,6 +92,7 @@ namespace Obrotro.VirtApp.Tests
             Assert.Equal(generic, DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(Reader, DynamicConfigurationFileType.UserConfiguration));
 
             Assert.Equal(_url + "/configs/Other_UserConfig.xml", DynamicConfigurationFileHelper.GetDynamicConfigFilePathOrDefault(Other, DynamicConfigurationFileType.UserConfiguration));
+            Assert.Empty(Directory.EnumerateFiles(_temp));
         }
 
         [Fact]
@@ -111,6 +117,11 @@ namespace Obrotro.VirtApp.Tests
             Assert.Equal(existing, DynamicConfigurationFileHelper.FetchConfigFileOrDefault(existing).FullName);
             Assert.Equal("<newer/>", File.ReadAllText(DynamicConfigurationFileHelper.FetchConfigFileOrDefault(candidateUrl).FullName));
             Assert.Null(DynamicConfigurationFileHelper.FetchConfigFileOrDefault(string.Empty));
+
+            // The candidate is gone from the share: there is no file to take.
+            File.Delete(Path.Combine(_web, "pkgs", "Reader_DeploymentConfig.xml"));
+            Assert.True(DynamicConfigurationFileHelper.ConfigNeedsUpdating(new FileInfo(existing), candidateUrl, out candidate));
+            Assert.Null(candidate);
         }
 
         [DllImport("libc")]
@@ -118,6 +129,7 @@ namespace Obrotro.VirtApp.Tests
 
         public void Dispose()
         {
+            Environment.SetEnvironmentVariable("TMPDIR", _previousTemp);
             _webShare.Kill();
             _webShare.Dispose();
             _machine.Dispose();

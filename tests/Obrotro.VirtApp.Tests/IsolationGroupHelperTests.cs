@@ -13,7 +13,7 @@ namespace Obrotro.VirtApp.Tests
         private const string OldGroupId = "5e6f7a8b-9c0d-4e1f-8a2b-3c4d5e6f7a8b";
         private const string ThirdPackageGuid = "2d0a3f4e-5b6c-4d7e-8f90-a1b2c3d4e5f6";
         private const string ThirdVersionGuid = "3e1b4a5f-6c7d-4e8f-9a01-b2c3d4e5f6a7";
-        private static readonly string OtherStartDetails = @"AppV;\\server\share\Other.appv;" + AppVClientTests.OtherPackageGuid + ";" + AppVClientTests.OtherVersionGuid + ";Other";
+        internal static readonly string OtherStartDetails = @"AppV;\\server\share\Other.appv;" + AppVClientTests.OtherPackageGuid + ";" + AppVClientTests.OtherVersionGuid + ";Other";
         private static readonly string ThirdStartDetails = @"AppV;\\server\share\Third.appv;" + ThirdPackageGuid + ";" + ThirdVersionGuid + ";Third";
         private static readonly string OfficePolicy = OfficeGroupId + ";XD-Office;Office apps|" + PackagedApplicationTests.AppVStartDetails + "|" + AppVClientTests.OtherPackageGuid;
 
@@ -28,7 +28,7 @@ namespace Obrotro.VirtApp.Tests
         }
 
         /// <summary>
-        /// Three App-V packages; the connection groups XD-Office (Reader and Other), XD-Old and Manual; the policy of XD-Office.
+        /// Three App-V packages, Third with no version; the connection groups XD-Office (Reader and Other), XD-Old and Manual; the policy of XD-Office.
         /// </summary>
         private static StubMachine MachineWithConnectionGroups()
         {
@@ -39,7 +39,7 @@ namespace Obrotro.VirtApp.Tests
                 {
                     AppVClientTests.Package(PackagedApplicationTests.PackageGuid, PackagedApplicationTests.VersionGuid, "Reader", true),
                     AppVClientTests.Package(AppVClientTests.OtherPackageGuid, AppVClientTests.OtherVersionGuid, "Other", true),
-                    AppVClientTests.Package(ThirdPackageGuid, ThirdVersionGuid, "Third", true),
+                    AppVClientTests.Package(ThirdPackageGuid, ThirdVersionGuid, "Third", true, null),
                 },
                 ConnectionGroups = new[]
                 {
@@ -78,6 +78,8 @@ namespace Obrotro.VirtApp.Tests
                 Assert.Equal("True", office.AppVPackages.First().GetMetaValue(AppVApplication.IsPublishedToUserConstant));
                 Assert.Equal(new[] { PackagedApplicationTests.AppVStartDetails, OtherStartDetails }, office.Packages.Select(package => package.StartDetailsPolicy));
                 Assert.Null(groups[1].RawPolicyString);
+                var third = groups[1].AppVPackages.Single();
+                Assert.Equal((string.Empty, "True"), (third.GetMetaValue(AppVApplication.VersionConstant), third.GetMetaValue(AppVApplication.IsPublishedToUserConstant)));
             }
         }
 

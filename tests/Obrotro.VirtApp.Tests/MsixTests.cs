@@ -155,6 +155,18 @@ namespace Obrotro.VirtApp.Tests
                 var onMachine = helper.GetExistingSharedPackageContainersOnMachine().Single();
                 Assert.Equal(("Drawing", drawing.RawPolicyString), (onMachine.Name, onMachine.RawPolicyString));
                 Assert.Equal(new[] { PackagedApplicationTests.MsixStartDetails, SketchStartDetails }, onMachine.MsixPackages.Select(package => package.StartDetailsPolicy));
+
+                // A group of App-V and MSIX packages: a connection group of the App-V ones, a container of the MSIX ones.
+                machine.Write("appv-client.json", new { Packages = new[] { AppVClientTests.Package(PackagedApplicationTests.PackageGuid, PackagedApplicationTests.VersionGuid, "Reader", true), AppVClientTests.Package(AppVClientTests.OtherPackageGuid, AppVClientTests.OtherVersionGuid, "Other", true) } });
+                var mixed = new IsolationGroup("3c4d5e6f-7a8b-4c9d-8e0f-1a2b3c4d5e6f;XD-Mixed;Mixed apps");
+                mixed.AddPackage(new AppVApplication(PackagedApplicationTests.AppVStartDetails));
+                mixed.AddPackage(new AppVApplication(IsolationGroupHelperTests.OtherStartDetails));
+                mixed.AddPackage(new MsixApplication(PackagedApplicationTests.MsixStartDetails));
+                mixed.AddPackage(new MsixApplication(SketchStartDetails));
+                helper.SyncIsolationGroup(mixed);
+                var group = machine.Read("appv-client.json").GetProperty("ConnectionGroups").EnumerateArray().Single();
+                Assert.Equal(("XD-Mixed", 2), (group.GetProperty("Name").GetString(), group.GetProperty("Packages").GetArrayLength()));
+                Assert.Equal("XD-Mixed", machine.Read("appx.json").GetProperty("Containers").EnumerateArray().Single().GetProperty("Name").GetString());
             }
         }
     }

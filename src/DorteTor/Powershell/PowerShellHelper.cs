@@ -221,7 +221,7 @@ namespace Obrotro.VirtApp.Vda.Common
                     return true;
                 }
 
-                PowerShellManager.Logger.LogMessage(string.Format(CultureInfo.CurrentCulture, string.Format(CultureInfo.CurrentCulture, "Failed to unpublish package '{0} {1}' - {2}. Not attempting to remove or delete until this operation is successful", packageGuid, versionGuid, exc.Message)));
+                PowerShellManager.Logger.LogMessage(string.Format(CultureInfo.CurrentCulture, "Failed to unpublish package '{0} {1}' - {2}. Not attempting to remove or delete until this operation is successful", packageGuid, versionGuid, exc.Message));
                 foreach (var error in errors)
                 {
                     PowerShellManager.Logger.LogError(error);
@@ -589,7 +589,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 return string.Empty;
             }
 
-            var driveLetter = Convert.ToString(scriptResult.First().Properties["Driveletter"].Value, CultureInfo.InvariantCulture);
+            var driveLetter = scriptResult.Select(volume => Convert.ToString(volume.Properties["Driveletter"].Value, CultureInfo.InvariantCulture)).FirstOrDefault(letter => !string.IsNullOrEmpty(letter)) ?? string.Empty;
 
             if (string.IsNullOrEmpty(driveLetter))
             {
@@ -657,7 +657,7 @@ namespace Obrotro.VirtApp.Vda.Common
                 var junctionLink = new DirectoryInfo(junctionPath);
                 if (!junctionLink.Exists)
                 {
-                    var p = new System.Diagnostics.Process();
+                    using var p = new System.Diagnostics.Process();
                     PowerShellManager.Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "Making junction file '{0}' to MSIX Package folder '{1}' On AppAttach Disk", junctionPath, packageFolder));
 
                     p.StartInfo = new System.Diagnostics.ProcessStartInfo
@@ -899,7 +899,7 @@ if ($task.IsFaulted)
 
             foreach (var user in scriptResult)
             {
-                string text = user.ToString();
+                string text = user.ToString().Trim();
 
                 if (!String.IsNullOrEmpty(text) && !String.Equals(text, "SID", StringComparison.OrdinalIgnoreCase))
                     yield return user.ToString().Trim();

@@ -13,6 +13,11 @@ namespace Obrotro.VirtApp.Vda.Common
         private static readonly object BrokerAgentPipeThreadLock = new object();
         private static readonly object UserPipeThreadLock = new object();
 
+        /// <summary>
+        /// How long a request waits for the service's pipe before it gives up with a TimeoutException.
+        /// </summary>
+        private const int PipeConnectTimeoutMilliseconds = 10000;
+
         public static Response SendBrokerAgentPipeMessage(Request request)
         {
             lock (BrokerAgentPipeThreadLock)
@@ -26,7 +31,7 @@ namespace Obrotro.VirtApp.Vda.Common
                     TokenImpersonationLevel.Impersonation);
 
                 Logger.LogMessage("Waiting to connect to service...");
-                pipeServer.Connect();
+                pipeServer.Connect(PipeConnectTimeoutMilliseconds);
                 Logger.LogMessage("Connected to service.");
 
                 return ServiceBrokerProtocolHelper.SendRequest(request, pipeServer);
@@ -46,7 +51,7 @@ namespace Obrotro.VirtApp.Vda.Common
                     TokenImpersonationLevel.Impersonation);
 
                 Logger.LogMessage("Waiting to connect to service...");
-                pipeServer.Connect();
+                pipeServer.Connect(PipeConnectTimeoutMilliseconds);
                 Logger.LogMessage("Connected to service.");
 
                 return ServiceBrokerProtocolHelper.SendRequest(request, pipeServer);

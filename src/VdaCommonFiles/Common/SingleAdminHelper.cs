@@ -29,7 +29,7 @@ namespace Obrotro.VirtApp.Vda.Common
         }
 
         /// <summary>
-        /// Reads the App-V package metadata of an App-V client package object.
+        /// Reads the App-V package metadata of an App-V client package object, skipping the fields it lacks or leaves empty.
         /// </summary>
         public static List<KeyValuePair<string, string>> GetAppVPackageOptionalMetadata(PSObject package)
         {
@@ -44,9 +44,11 @@ namespace Obrotro.VirtApp.Vda.Common
             {
                 try
                 {
-                    optionalMetadata.Add(new KeyValuePair<string, string>(
-                        optionalMetadataField,
-                        package.Properties[optionalMetadataField].Value.ToString()));
+                    var value = package.Properties[optionalMetadataField]?.Value;
+                    if (value != null)
+                    {
+                        optionalMetadata.Add(new KeyValuePair<string, string>(optionalMetadataField, value.ToString()));
+                    }
                 }
                 catch (GetValueInvocationException ex)
                 {

@@ -7,6 +7,7 @@ using System.IO;
 using System.Linq;
 using System.Management.Automation;
 using System.Management.Automation.Language;
+using System.Security;
 using System.Text;
 
 namespace Obrotro.VirtApp.Vda.Common
@@ -222,7 +223,7 @@ namespace Obrotro.VirtApp.Vda.Common
                         List<string> errors;
                         packages =
                             RunScript.Invoke(
-                                string.Format(CultureInfo.InvariantCulture, query, isolationGroup.VdaName),
+                                query,
                                 out errors);
                     }
                     catch (Exception)
@@ -667,7 +668,7 @@ namespace Obrotro.VirtApp.Vda.Common
                             nameof(SyncIsolationGroup));
                     }
 
-                    var createIsolationGroupXml = CreateIsolationGroupXml(newIsolationGroup, priority);
+                    var createIsolationGroupXml = CreateIsolationGroupXml(newIsolationGroup, priority, false);
 
                     if (File.Exists(createIsolationGroupXml))
                     {
@@ -729,7 +730,7 @@ namespace Obrotro.VirtApp.Vda.Common
                         return;
                     }
 
-                    string createIsolationGroupXml = CreateIsolationGroupXml(newIsolationGroup, 0);
+                    string createIsolationGroupXml = CreateIsolationGroupXml(newIsolationGroup, 0, true);
 
                     if (File.Exists(createIsolationGroupXml))
                     {
@@ -958,14 +959,14 @@ namespace Obrotro.VirtApp.Vda.Common
             }
         }
 
-        private static string CreateIsolationGroupXml(IsolationGroup isolationGroup, int priority)
+        private static string CreateIsolationGroupXml(IsolationGroup isolationGroup, int priority, bool sharedPackageContainer)
         {
             Logger.LogEntry();
             try
             {
                 string destXML = null;
 
-                if (isolationGroup.AppVPackages.Any())
+                if (!sharedPackageContainer && isolationGroup.AppVPackages.Any())
                 {
                     var packagesString = string.Empty;
                     foreach (var package in isolationGroup.AppVPackages)
@@ -1006,11 +1007,11 @@ namespace Obrotro.VirtApp.Vda.Common
                             connectionGroupGuid,
                             connectionGroupVersionGuid,
                             packagesString,
-                            connectionGroupName,
+                            SecurityElement.Escape(connectionGroupName),
                             priority.ToString(CultureInfo.CurrentCulture));
                 }
 
-                if (isolationGroup.MsixPackages.Any())
+                if (sharedPackageContainer && isolationGroup.MsixPackages.Any())
                 {
                     var packagesString = string.Empty;
                     foreach (var package in isolationGroup.MsixPackages)
@@ -1031,7 +1032,7 @@ namespace Obrotro.VirtApp.Vda.Common
                         string.Format(
                             CultureInfo.InvariantCulture,
                             "<?xml version=\"1.0\" encoding=\"UTF-8\"?>" + "<AppSharedPackageContainer Name=\"{0}\">{1}" + "</AppSharedPackageContainer>",
-                            connectionGroupName,
+                            SecurityElement.Escape(connectionGroupName),
                             packagesString);
                 }
 
