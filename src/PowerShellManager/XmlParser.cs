@@ -293,7 +293,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     && (!targetInPackage))
                 {
                     windowsPath.Length = 0; //reset the string builder
-                    windowsPath.Append(NativeMethods.GetSystemPath((int)NativeMethods.CSIDL.CSIDL_APPDATA));
+                    windowsPath.Append(NativeMethods.GetSystemPath((int)(match.Groups[2].Value.Equals("AppData", StringComparison.OrdinalIgnoreCase) ? NativeMethods.CSIDL.CSIDL_APPDATA : NativeMethods.CSIDL.CSIDL_LOCAL_APPDATA)));
                     windowsPath.Append(match.Groups[3].Value);
                 }
                 else if ((!match.Groups[2].Value.Equals("AppVPackageRoot", StringComparison.OrdinalIgnoreCase))
@@ -363,7 +363,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                 }
                                 else
                                 {
-                                    afta.Name = string.Empty;
+                                    afta.Extension = string.Empty;
                                 }
                                 afta.MimeType = fileExtension.Element(m_xmlns + "ContentType") != null ? fileExtension.Element(m_xmlns + "ContentType").Value : string.Empty;
 
@@ -1339,6 +1339,11 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 }
                 return filetypeAssocs;
             }
+            catch (NullReferenceException ex)
+            {
+                Logger.LogError("Null Reference exception occurred while reading file type associations", ex);
+                return filetypeAssocs;
+            }
             finally
             {
                 Logger.LogExit();
@@ -1445,7 +1450,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                               (m_xmlns_appv + "Target");
                         if ((id == null) || (targetPath == null))
                         {
-                            return null;
+                            continue;
                         }
                         if (id.Value.Equals(applicationId))
                         {

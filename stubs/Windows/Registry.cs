@@ -28,7 +28,7 @@ namespace Microsoft.Win32
         }
     }
 
-    internal sealed class RegistryKey
+    internal sealed class RegistryKey : IDisposable
     {
         private readonly string _name;
 
@@ -41,6 +41,13 @@ namespace Microsoft.Win32
         {
             var subKeyName = _name + "\\" + name;
             return ReadKey(subKeyName) == null ? null : new RegistryKey(subKeyName);
+        }
+
+        /// <summary>
+        /// Holds no handle: each read goes to the state file.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         internal object GetValue(string name)

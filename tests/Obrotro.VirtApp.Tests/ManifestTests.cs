@@ -56,6 +56,7 @@ namespace Obrotro.VirtApp.Tests
             Assert.Equal(@"Root\Vfs\ProgramFilesX86\My App\a.exe", XmlParser.ConvertToWindowsPath(@"[{ProgramFilesX86}]\My App\a.exe", true));
             Assert.Equal(@"Root\bin\a.exe", XmlParser.ConvertToWindowsPath(@"[{AppVPackageRoot}]\bin\a.exe", false));
             Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData) + @"\a.exe", XmlParser.ConvertToWindowsPath(@"[{AppData}]\a.exe", false));
+            Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData) + @"\a.exe", XmlParser.ConvertToWindowsPath(@"[{Local AppData}]\a.exe", false));
             Assert.Equal("Root/Vfs/My%20App/a%2Bb.exe", XmlParser.GetEncodedPath(@"Root\Vfs\My App\a+b.exe"));
         }
 
@@ -85,13 +86,18 @@ namespace Obrotro.VirtApp.Tests
         {
             using (var machine = new StubMachine())
             {
-                var msix = machine.Zip("Notes.msix", new Dictionary<string, byte[]> { ["AppxManifest.xml"] = File.ReadAllBytes(Path.Combine(SamplePackage, "appxManifest.xml")) });
+                var msix = machine.Zip("Notes.msix", new Dictionary<string, byte[]> { ["AppxManifest.xml"] = File.ReadAllBytes(Path.Combine(SamplePackage, "appxManifest.xml")), ["Tools/Viewer.exe"] = new byte[1] });
+                var folder = Directory.CreateDirectory(Path.Combine(machine.State, "Notes", "Tools")).Parent.FullName;
+                File.Copy(Path.Combine(SamplePackage, "appxManifest.xml"), Path.Combine(folder, "appxManifest.xml"));
+                File.WriteAllBytes(Path.Combine(folder, "Tools", "Viewer.exe"), new byte[1]);
 
-                foreach (var manifest in new[] { new AppxPackageManifest(SamplePackage), new AppxPackageManifest(msix) })
+                foreach (var manifest in new[] { new AppxPackageManifest(folder), new AppxPackageManifest(msix) })
                 {
                     Assert.Equal(("Contoso.Notes", "CN=Contoso", "1.2.0.0"), (manifest.PackageName, manifest.PackagePublisher, manifest.PackageVersion));
                     Assert.Equal(new Dictionary<string, string> { ["Notes"] = "Contoso Notes", ["Viewer"] = "Notes Viewer" }, manifest.GetApplications());
                     Assert.Equal(@"Tools\Viewer.exe", manifest.GetExecutablePath("Viewer"));
+                    Assert.True(manifest.TargetExistsInPackage(manifest.GetExecutablePath("Viewer")));
+                    Assert.False(manifest.TargetExistsInPackage(manifest.GetExecutablePath("Notes")));
                 }
 
                 var broken = machine.Zip("Broken.msix", new Dictionary<string, byte[]> { ["AppxManifest.xml"] = new byte[] { (byte)'<' } });

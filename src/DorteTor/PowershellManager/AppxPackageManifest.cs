@@ -191,6 +191,11 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             targetPath = XmlParser.ConvertToWindowsPath(targetPath, true);
             targetPath = XmlParser.GetEncodedPath(targetPath);
 
+            if (File.GetAttributes(m_packageRoot).HasFlag(FileAttributes.Directory))
+            {
+                return File.Exists(Path.Combine(m_packageRoot, Uri.UnescapeDataString(targetPath)));
+            }
+
             return ZipExtractor.FileExists(m_packageRoot, targetPath);
         }
 

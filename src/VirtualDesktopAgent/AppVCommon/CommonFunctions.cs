@@ -120,7 +120,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 			try
 			{
 				errorsEncounteredInPipeline = new List<string>();
-				Pipeline pipeline = poshRunspace.CreatePipeline();
+				using Pipeline pipeline = poshRunspace.CreatePipeline();
 
 				pipeline.Commands.AddScript(script);
 
@@ -148,7 +148,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 					if (pipeline.Error != null && pipeline.Error.Count > 0)
 					{
 						Collection<object> lpsPipelineIssues = pipeline.Error.ReadToEnd();
-						Logger.LogMessage(lpsPipelineIssues.ToString());
+						Logger.LogMessage(string.Join(Environment.NewLine, lpsPipelineIssues));
 						errorsEncounteredInPipeline.AddRange(lpsPipelineIssues.Select(issue => issue.ToString()));
 					}
 
@@ -301,7 +301,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 			{
 				Logger.LogMessage(string.Format(CultureInfo.InvariantCulture, "FlexAppStartDetails is : '{0}' ", string.Join(";", flexAppStartDetails)));
 
-				Process cmd = new Process();
+				using Process cmd = new Process();
 				cmd.StartInfo = new ProcessStartInfo()
 				{
 					FileName = flexAppStartDetails.ElementAt(1),
@@ -331,6 +331,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 			var key = Registry.LocalMachine.OpenSubKey(SoftwareObrotroVda, false);
 			const string EnabledFeatures = "EnabledFeatures";
 			var result = key?.GetValue(EnabledFeatures);
+			key?.Dispose();
 
 			// When the value can't be found under the current state, check the previous state
 			if (result == null)
@@ -338,6 +339,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 				const string SoftwareObrotroVdaPrevious = @"SOFTWARE\Obrotro\VirtualDesktopAgent\PreviousState";
 				var keyPrevious = Registry.LocalMachine.OpenSubKey(SoftwareObrotroVdaPrevious, false);
 				result = keyPrevious?.GetValue(EnabledFeatures);
+				keyPrevious?.Dispose();
 			}
 
 			if (result is null)

@@ -87,6 +87,9 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
         {
             Logger.LogEntry("Reuse");
 
+            // The session to the previous server is closed; Initialize opens one to the new server.
+            CloseServerSession();
+
             // NO PowerShell on the remote machine. NO TUNNELS.
             m_SzAppVManagementServer = ResolveHostNameAlias(managementServerName);
 
@@ -152,7 +155,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 using (PowerShell ps = PowerShell.Create())
                 {
                     // We need a default runspace for connection checks
-                    Runspace localRunspace = RunspaceFactory.CreateRunspace();
+                    using Runspace localRunspace = RunspaceFactory.CreateRunspace();
                     localRunspace.Open();
                     ps.Runspace = localRunspace;
 
@@ -346,7 +349,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                     /////////////// Machine Connectivity
 
                     // New into this method, just in case the Runspace has not been opened.
-                    Runspace m_rspaceLatent = RunspaceFactory.CreateRunspace();
+                    using Runspace m_rspaceLatent = RunspaceFactory.CreateRunspace();
                     m_rspaceLatent.Open();
 
                     ps_PreflightCheck_machine.Runspace = m_rspaceLatent;
@@ -391,7 +394,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                             throw new PowerShellException(String.Format(CultureInfo.InvariantCulture, "Could not read PowerShell Remoting port from machine [ {0} ]", m_SzAppVManagementServer), e);
                         }
 
-                        if (m_UriManagementServer == null)
+                        if (m_PowerShellAppVServer == null)
                         {
                             m_UriManagementServer = new Uri((
                                 String.Format(CultureInfo.CurrentCulture, "http://{0}:{1}/wsman",
@@ -495,6 +498,12 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                                         }
 
                                         string sTempPort = sb.ToString();
+
+                                        if (sTempPort.IndexOf("https/*:", StringComparison.OrdinalIgnoreCase) < 0)
+                                        {
+                                            throw new InvalidAppVPublishingServerException(string.Format(CultureInfo.CurrentCulture,
+                                                Obrotro.PZ.PowerShellManager.Properties.Resources.AppVInvalidPublishingServerError, m_SzAppVManagementServer));
+                                        }
 
                                         sTempPort = sTempPort.Substring((sTempPort.IndexOf("https/*:", StringComparison.OrdinalIgnoreCase) + 8));
                                         string sActualPort = sTempPort.Substring(0, sTempPort.IndexOf(":", StringComparison.OrdinalIgnoreCase));
@@ -722,7 +731,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
                 Collection<PSObject> resultcol = PowerShellInvoke();
 
-                string returnValue = resultcol[0].ToString();
+                string returnValue = resultcol.Count > 0 ? resultcol[0].ToString() : null;
                 return returnValue;
             }
             finally
@@ -847,7 +856,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
                 Collection<PSObject> resultcol = PowerShellInvoke();
 
-                string returnValue = resultcol[0].ToString();
+                string returnValue = resultcol.Count > 0 ? resultcol[0].ToString() : null;
                 return returnValue;
             }
             finally
@@ -913,6 +922,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 }
 
                 string strEnabledIven = "(Get-AppVServerPackage |where {$_.Enabled -eq $true} |measure).count";
+                m_PowerShellAppVServer.Commands.Clear();
                 m_PowerShellAppVServer.AddScript(strEnabledIven);
 
                 Collection<PSObject> resltPSPrereqs = PowerShellInvoke();
@@ -975,6 +985,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                 "GetAppVPackage:Looking for Package Guid {0} Package Id {1} ", packageGuid, packageServerId), 
                 Globals.ModuleName);
 
+            m_PowerShellAppVServer.Commands.Clear();
             m_PowerShellAppVServer.AddScript(strPackagesScript);
             m_PowerShellAppVServer.AddParameter("packageId", packageGuid);
 
@@ -1005,7 +1016,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                             sPackageGuid = _PoshObject.Properties["PackageGuid"].Value.ToString();
                             string sVersionGuid = _PoshObject.Properties["VersionGuid"].Value.ToString();
                             string sAppVersion = _PoshObject.Properties["Version"].Value.ToString();
-                            string sDescription = _PoshObject.Properties["Description"].Value.ToString();
+                            string sDescription = (_PoshObject.Properties["Description"].Value == null) ? String.Empty : _PoshObject.Properties["Description"].Value.ToString();
                             StringBuilder currentPackageKeyBuilder = new StringBuilder();
                             currentPackageKeyBuilder.Append(sPackageGuid).Append('_').Append(sPackageServerId);
                             string szCurrentPackageKey = currentPackageKeyBuilder.ToString();
@@ -1030,7 +1041,7 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
                         }
                         catch (Exception e)
                         {
-                            Logger.LogMessage("Exception during GetAppVPackage : {0}", e.Message);
+                            Logger.LogError("Exception during GetAppVPackage", e, "GetAppVPackage");
                         }
                     } //if
                 } //foreach
@@ -1318,6 +1329,13 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
             // Close the runspace
             m_rspaceMgmtServer.Close();
         }
+
+        // Release them: the manager is initialized again with a new session.
+        m_PowerShellAppVServer?.Dispose();
+        m_PowerShellAppVServer = null;
+        m_rspaceMgmtServer?.Dispose();
+        m_rspaceMgmtServer = null;
+        m_Initialized = false;
     }
     #endregion
 
