@@ -13,7 +13,7 @@ namespace Obrotro.VirtApp.Tests
         private const string UserPipe = "galretiaAppVSeviceUserPipe";
 
         [Fact]
-        public void Requests_ReachTheServiceOnTheirPipes()
+        public async Task Requests_ReachTheServiceOnTheirPipes()
         {
             using (var machine = new StubMachine())
             using (var service = StubMachine.StartStandIn("AppVService"))
@@ -46,8 +46,8 @@ namespace Obrotro.VirtApp.Tests
 
                 // With the service gone, a request gives up instead of holding the pipe's lock for good.
                 var request = Task.Run(AppVService.CleanUpAppVCache);
-                Assert.Equal(0, Task.WaitAny(new Task[] { request }, TimeSpan.FromMinutes(1)));
-                Assert.IsType<TimeoutException>(request.Exception.InnerException);
+                Assert.Same(request, await Task.WhenAny(request, Task.Delay(TimeSpan.FromMinutes(1))));
+                await Assert.ThrowsAsync<TimeoutException>(() => request);
             }
         }
     }
