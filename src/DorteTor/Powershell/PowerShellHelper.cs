@@ -902,7 +902,7 @@ if ($task.IsFaulted)
                 string text = user.ToString().Trim();
 
                 if (!String.IsNullOrEmpty(text) && !String.Equals(text, "SID", StringComparison.OrdinalIgnoreCase))
-                    yield return user.ToString().Trim();
+                    yield return text;
             }
         }
 

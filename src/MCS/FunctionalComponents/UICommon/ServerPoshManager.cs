@@ -499,13 +499,14 @@ namespace Obrotro.VirtApp.Studio.PowerShellManager
 
                                         string sTempPort = sb.ToString();
 
-                                        if (sTempPort.IndexOf("https/*:", StringComparison.OrdinalIgnoreCase) < 0)
+                                        int httpsBindingIndex = sTempPort.IndexOf("https/*:", StringComparison.OrdinalIgnoreCase);
+                                        if (httpsBindingIndex < 0)
                                         {
                                             throw new InvalidAppVPublishingServerException(string.Format(CultureInfo.CurrentCulture,
                                                 Obrotro.PZ.PowerShellManager.Properties.Resources.AppVInvalidPublishingServerError, m_SzAppVManagementServer));
                                         }
 
-                                        sTempPort = sTempPort.Substring((sTempPort.IndexOf("https/*:", StringComparison.OrdinalIgnoreCase) + 8));
+                                        sTempPort = sTempPort.Substring(httpsBindingIndex + 8);
                                         string sActualPort = sTempPort.Substring(0, sTempPort.IndexOf(":", StringComparison.OrdinalIgnoreCase));
 
                                         if (sActualPort != m_PublishingServerPort)
