@@ -23,13 +23,22 @@ namespace Obrotro.VirtApp.Stubs.AppVService
 
         private static async Task Serve(string pipeName)
         {
+            var pipe = Listen(pipeName);
             while (true)
             {
-                // The next instance waits before this one closes, so the pipe is never without a listener.
-                var pipe = new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
                 await pipe.WaitForConnectionAsync();
-                _ = Task.Run(() => Answer(pipeName, pipe));
+                var connected = pipe;
+
+                // The next instance listens before this one is handed on to close, so the pipe is never without a
+                // listener, and a request that connects meanwhile is not reset with the last instance.
+                pipe = Listen(pipeName);
+                _ = Task.Run(() => Answer(pipeName, connected));
             }
+        }
+
+        private static NamedPipeServerStream Listen(string pipeName)
+        {
+            return new NamedPipeServerStream(pipeName, PipeDirection.InOut, NamedPipeServerStream.MaxAllowedServerInstances, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
         }
 
         private static void Answer(string pipeName, NamedPipeServerStream pipe)
